@@ -1,0 +1,11 @@
+using System.Net;
+
+namespace RalmeRen
+{
+    /// <summary>
+    /// Record equality compares both members; IPEndPoint matches on address and port.
+    /// </summary>
+    public record Received(Packet Packet, System.Net.IPEndPoint Source)
+    {
+    }
+}
