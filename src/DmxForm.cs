@@ -128,7 +128,7 @@ public sealed class DmxForm : Form
         if (actionBusy) return; actionBusy = true; start.Enabled = save.Enabled = restore.Enabled = false; priority.Enabled = universe.Enabled = false;
         try { await action(); }
         catch (Exception ex) { actionMessage = "FEHLER: " + ex.Message; status.Text = actionMessage; MessageBox.Show(this, ex.Message, "DMX", MessageBoxButtons.OK, MessageBoxIcon.Error); }
-        finally { actionBusy = false; start.Enabled = tx is null; priority.Enabled = universe.Enabled = tx is null; save.Enabled = node is not null && tx is null; restore.Enabled = savedOutput is not null; }
+        finally { actionBusy = false; start.Enabled = tx is null; priority.Enabled = universe.Enabled = rate.Enabled = tx is null; save.Enabled = node is not null && tx is null; restore.Enabled = savedOutput is not null; }
     }
     private void RefreshFaders()
     {

@@ -99,7 +99,7 @@ public sealed class DmxTransport : IAsyncDisposable {
         while (!stop.IsCancellationRequested) {
             try {
                 var result = await socket.ReceiveAsync(stop.Token);
-                if (!Wire.TryDecode(result.Buffer, scope, out var message,
+                if (!Wire.TryDecode(result.Buffer, senderKey, scope, out var message,
                     out string reason, out bool integrity)) {
                     // Only integrity failures are counted and logged. Other decode failures are
                     // skipped silently.
@@ -111,14 +111,15 @@ public sealed class DmxTransport : IAsyncDisposable {
                     }
                     continue;
                 }
-                // Frames without exactly DmxCodec.Channels levels and a one-byte priority of at
-                // most 200 are ignored without being counted.
-                if (!message.TryGet(257, out byte[] levels) || levels.Length != DmxCodec.Channels ||
-                    !message.TryGet(258, out byte[] priority) || priority.Length != 1 || priority[0] > 200)
-                    continue;
-                int value = DmxCodec.UniverseFromAddress(message.Address, scope);
+                // Frames for another universe or endpoint, or with a bad TLV order, are ignored
+                // without being counted. A short page arrives zero-filled with its slot count.
+                int value = Universe;
+                byte[] levels; int slots;
+                try { (levels, slots) = DmxCodec.Levels(message, scope, value); }
+                catch (FormatException) { continue; }
+                byte[]? priority = message.Tlvs.FirstOrDefault(t => t.Type == 258)?.Data;
                 lock (gate) {
-                    if (value != universe || message.Role != 1) continue;
+                    if (value != universe || message.Endpoint != 1) continue;
                     string key = Convert.ToHexString(message.Sender);
                     if (freshness.TryGetValue(key, out var last)) {
                         // Gaps count only within one session and only on a forward jump. For
@@ -134,12 +135,12 @@ public sealed class DmxTransport : IAsyncDisposable {
                     }
                     freshness[key] = (message.Session, message.Sequence);
                     Accepted++;
-                    Received?.Invoke(new DmxFrame(value, levels, priority[0],
-                        key, message.Sequence));
+                    Received?.Invoke(new DmxFrame(DateTimeOffset.Now, key, (ushort)value,
+                        message.Session, message.Sequence, slots, levels));
                 }
                 if (Accepted == 1 || Accepted % 30 == 0)
                     Logged?.Invoke(new(DateTimeOffset.Now, "DMX RX", result.RemoteEndPoint.Address.ToString(),
-                        $"U{value} · 512 Kanäle · Priorität {priority[0]} · angenommen {Accepted} · Gaps {Gaps}",
+                        $"U{value} · {slots} Kanäle{(priority is null ? "" : $" · Priorität {priority[0]}")} · angenommen {Accepted} · Gaps {Gaps}",
                         Convert.ToHexString(result.Buffer)));
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { break; }

@@ -112,8 +112,8 @@ public sealed class SigNetClient : IAsyncDisposable
             try { packet = await udp.ReceiveAsync(stop.Token); }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
             catch (SocketException) { if (!stop.IsCancellationRequested) continue; return; }
-            ReceivedPacket parsed;
-            try { parsed = Wire.Decode(packet.Buffer, citizen, IPAddress.Parse("0.0.0.0"), 0); }
+            Packet parsed;
+            try { parsed = Wire.Decode(packet.Buffer, citizen); }
             catch (Exception ex) { Log("RX-FEHLER", packet.RemoteEndPoint.ToString(), ex.Message, packet.Buffer); continue; }
             var sender = Convert.ToHexString(parsed.Sender);
             bool accepted;
@@ -122,13 +122,13 @@ public sealed class SigNetClient : IAsyncDisposable
                 // Endpoint-0 packets are accepted only when their source address is the chosen
                 // interface address.
                 if (parsed.Endpoint == 0 && !Equals(packet.RemoteEndPoint.Address, networkInterface)) accepted = false;
-                else if (fresh.TryGetValue(sender, out var last) && (parsed.Session, parsed.Sequence) <= last) accepted = false;
+                else if (fresh.TryGetValue(sender, out var last) && (parsed.Session, parsed.Sequence).CompareTo(last) <= 0) accepted = false;
                 else { fresh[sender] = (parsed.Session, parsed.Sequence); accepted = true; }
             }
             if (!accepted) { Log("RX-DUP", packet.RemoteEndPoint.ToString(), "Replay/alte Sitzung", packet.Buffer); continue; }
             Log("RX", packet.RemoteEndPoint.ToString(), parsed.Uri + " · " + Describe(parsed.Tlvs), packet.Buffer);
             lock (sync)
-                foreach (var subscriber in subscribers) subscriber.Writer.TryWrite(new Received(packet.RemoteEndPoint, parsed));
+                foreach (var subscriber in subscribers) subscriber.Writer.TryWrite(new Received(parsed, packet.RemoteEndPoint));
         }
     }
 

@@ -45,6 +45,17 @@ public static class Wire
         }
         catch (System.Exception ex) when (ex is System.FormatException or System.ArgumentException or System.OverflowException) { return false; }
     }
+    /// <summary>
+    /// Level packets of this scope only: other traffic gives false with integrity false. One that
+    /// fails Decode gives false with integrity true and the reason.
+    /// </summary>
+    public static bool TryDecode(byte[] p, byte[] key, string scope, out Packet message, out string reason, out bool integrity)
+    {
+        message = null; reason = "";
+        if (!(integrity = HasUriPrefix(p, $"/sig-net/v1/{scope}/level/"))) return false;
+        try { message = Decode(p, key); return true; }
+        catch (System.Exception ex) when (ex is System.FormatException or CryptographicException) { reason = ex.Message; return false; }
+    }
     public static ushort U16(ReadOnlySpan<byte> b) => BinaryPrimitives.ReadUInt16BigEndian(b);
     public static uint U32(ReadOnlySpan<byte> b) => BinaryPrimitives.ReadUInt32BigEndian(b);
     public static byte[] B16(int n) => [(byte)(n >> 8), (byte)n];
@@ -175,3 +186,10 @@ public static class Wire
             throw new System.FormatException("Ungültige RDM-Länge oder Prüfsumme.");
     }
 }
+
+public record Tlv(ushort Type, byte[] Data)
+{
+    public Tlv(ushort type) : this(type, []) { }
+}
+
+public record Packet(string Uri, byte[] Sender, ushort Endpoint, uint Session, uint Sequence, List<Tlv> Tlvs);
