@@ -5,6 +5,7 @@ static class RalmeRenMain
     [STAThread]
     static int Main(string[] args)
     {
+        if (args.Length > 0 && args[0] is "--dmx-unit" or "--dmx-live" or "--dmx-receive") return SelfTest(args);
         string nic = null, keyFile = null, scope = "local", target = null;
         for (int i = 0; i < args.Length;)
         {
@@ -26,5 +27,22 @@ static class RalmeRenMain
         ApplicationConfiguration.Initialize();
         Application.Run(new MainForm(nic, keyFile, scope, target));
         return 0;
+    }
+
+    /// <summary>
+    /// Runs a DMX self-test without a window: 0 when it passes, else its message on standard error and 1.
+    /// An option gives the argument after its name, or null where the name is absent.
+    /// </summary>
+    static int SelfTest(string[] args)
+    {
+        string Arg(string name) { var i = Array.IndexOf(args, name, 1); return i > 0 && i + 1 < args.Length ? args[i + 1] : null; }
+        try
+        {
+            if (args[0] == "--dmx-unit") DmxTests.Unit();
+            else if (args[0] == "--dmx-live") DmxTests.Live(Arg, args[1]).GetAwaiter().GetResult();
+            else DmxTests.Receive(Arg, args[1]).GetAwaiter().GetResult();
+            return 0;
+        }
+        catch (Exception e) { Console.Error.WriteLine(e.Message); return 1; }
     }
 }
