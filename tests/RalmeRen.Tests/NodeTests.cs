@@ -61,7 +61,8 @@ public class NodeJobTests
     {
         await using var client = Client(); var node = await Node(client);
         Assert.Equal(new DeviceState(First, "Ersatz-Dimmer", 4, 1, false), await client.ReadStateAsync(node, First));
-        Assert.Equal(("RDM-Gerät", 24), ((await client.ReadStateAsync(node, Second)) is var s ? (s.Model, s.Footprint) : default));
+        var second = await client.ReadStateAsync(node, Second);
+        Assert.Equal(("RDM-Gerät", 24), (second.Model, second.Footprint));
     }
 
     [Fact]
