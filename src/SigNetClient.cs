@@ -111,6 +111,9 @@ public sealed class SigNetClient : IAsyncDisposable
             UdpReceiveResult packet;
             try { packet = await udp.ReceiveAsync(stop.Token); }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
+            // Disposal can end the receive with ObjectDisposedException, or under Mono with a
+            // NullReferenceException from BeginReceive; once stopping, any of them ends the loop.
+            catch (Exception) when (stop.IsCancellationRequested) { return; }
             catch (SocketException) { if (!stop.IsCancellationRequested) continue; return; }
             Packet parsed;
             try { parsed = Wire.Decode(packet.Buffer, citizen); }

@@ -123,6 +123,29 @@ public class ClientTests
         Assert.Equal(5, warnings.Count);
         Assert.Equal("Versuch 5", e.Message);
     }
+
+    [Fact]
+    public async Task DisposeWhilePacketsArriveThrowsNothing()
+    {
+        var root = new byte[32];
+        await using var transport = new DmxTransport(IPAddress.Loopback, root, "local");
+        using var stop = new CancellationTokenSource();
+        var sending = Task.Run(async () => { while (!stop.IsCancellationRequested) await transport.SendAsync(new byte[512]); });
+        try
+        {
+            // Each disposal waits, off the receive loop's thread, until the client has taken a packet,
+            // so that it meets the loop between two receives.
+            for (var i = 0; i < 1000; i++)
+            {
+                var client = new SigNetClient(IPAddress.Loopback, root, "local");
+                var received = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                client.Logged += _ => received.TrySetResult(true);
+                Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(5000)));
+                await client.DisposeAsync();
+            }
+        }
+        finally { stop.Cancel(); await sending; }
+    }
 }
 
 public class StartTests
