@@ -75,8 +75,11 @@ public class DmxTransportTests
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, IPAddress.Loopback.GetAddressBytes());
         foreach (var p in packets) await udp.SendAsync(p, p.Length, new IPEndPoint(DmxCodec.Group(1), 5683));
-        for (var i = 0; i < 100 && !done(transport); i++) await Task.Delay(20);
-        Assert.True(done(transport));
+        // Accepted is counted before Received is raised, so the wait also holds until every accepted
+        // frame has reached the handler.
+        bool Done() { lock (frames) return done(transport) && frames.Count == transport.Accepted; }
+        for (var i = 0; i < 100 && !Done(); i++) await Task.Delay(20);
+        Assert.True(Done());
         lock (frames) return [.. frames];
     }
 
