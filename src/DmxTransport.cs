@@ -145,7 +145,7 @@ public sealed class DmxTransport : IAsyncDisposable {
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { break; }
             catch (ObjectDisposedException) when (stop.IsCancellationRequested) { break; }
-            catch (SocketException) { if (!stop.IsCancellationRequested) break; }
+            catch (SocketException) { if (stop.IsCancellationRequested) break; }
             catch { }
         }
     }
