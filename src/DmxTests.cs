@@ -25,8 +25,8 @@ public static class DmxTests
         var source = new byte[] { 2, 3, 4, 5, 6, 7 };
         var packet = Wire.Decode(Wire.Encode("/sig-net/v1/local/level/1", Wire.TlvBytes(new Tlv(258, new byte[] { 100 }), new Tlv(257, levels)), key, source, 10, 11, 1), key);
         Check(packet.Endpoint == 1 && DmxCodec.Levels(packet, "local", 1).Item1.SequenceEqual(levels), "512-channel packet");
-        var short_ = packet with { Tlvs = new List<Tlv>(1) { new(257, new byte[] { 5, 7 }) } };
-        var res = DmxCodec.Levels(short_, "local", 1);
+        var shortPacket = packet with { Tlvs = new List<Tlv>(1) { new(257, new byte[] { 5, 7 }) } };
+        var res = DmxCodec.Levels(shortPacket, "local", 1);
         Check(res.Item2 == 2 && res.Item1[0] == 5 && res.Item1[1] == 7 && res.Item1.Skip(2).All(x => x == 0), "Short frame zero fill");
         // Cases: endpoint 0, universe 110, a duplicate 257 page, and a 258 byte over 200.
         Packet[] bad = { packet with { Endpoint = 0 }, packet with { Uri = "/sig-net/v1/local/level/110" }, packet with { Tlvs = new List<Tlv>(2) { new(257, levels), new(257, levels) } }, packet with { Tlvs = new List<Tlv> { new(258, new byte[] { 201 }), new(257, levels) } } };
@@ -35,8 +35,8 @@ public static class DmxTests
     public static async Task Live(Func<string, string> arg, string output)
     {
         var key = Wire.Root(File.ReadAllText(arg("--key-file") ?? throw new ArgumentException("--key-file fehlt")));
-        var start = System.Net.IPAddress.Parse(arg("--interface") ?? throw new ArgumentException("--interface fehlt"));
-        await using var client = new SigNetClient(start, key, arg("--scope") ?? "local");
+        var nic = System.Net.IPAddress.Parse(arg("--interface") ?? throw new ArgumentException("--interface fehlt"));
+        await using var client = new SigNetClient(nic, key, arg("--scope") ?? "local");
         await using var dmx = client.CreateDmxTransport();
         // The key array is not read after the client and transport are built, so it is cleared
         // here.
@@ -84,8 +84,8 @@ public static class DmxTests
     {
         var frames = new List<DmxFrame>(); var gate = new object();
         var key = Wire.Root(File.ReadAllText(arg("--key-file") ?? throw new ArgumentException("--key-file fehlt")));
-        var start = System.Net.IPAddress.Parse(arg("--interface") ?? throw new ArgumentException("--interface fehlt"));
-        var receiver = new DmxTransport(start, key, arg("--scope") ?? "local");
+        var nic = System.Net.IPAddress.Parse(arg("--interface") ?? throw new ArgumentException("--interface fehlt"));
+        var receiver = new DmxTransport(nic, key, arg("--scope") ?? "local");
         Exception? failure = null; try
         {
             CryptographicOperations.ZeroMemory(key);
@@ -99,12 +99,12 @@ public static class DmxTests
             lock (gate)
             {
                 var got = frames.Any(f => f.Slots == 512 && f.Levels.SequenceEqual(Pattern()));
-                var short_ = frames.Any(f => f.Slots == 12 && f.Levels.Take(12).SequenceEqual(Pattern().Take(12)) && f.Levels.Skip(12).All(x => x == 0));
+                var shortFrame = frames.Any(f => f.Slots == 12 && f.Levels.Take(12).SequenceEqual(Pattern().Take(12)) && f.Levels.Skip(12).All(x => x == 0));
                 var strict = frames.All(f => f.Slots == 512 ? f.Levels.SequenceEqual(Pattern()) : f.Slots == 12 && f.Levels.Take(12).SequenceEqual(Pattern().Take(12)) && f.Levels.Skip(12).All(x => x == 0));
-                File.WriteAllText(output, JsonSerializer.Serialize(new { receiver.Accepted, receiver.Rejected, receiver.Gaps, full = got, shortFrame = short_, onlyExpected = strict, sources = frames.Select(f => f.Source).Distinct(), evidence = "Independent network source; not a physical DMX-input test" }, DeviceTest.Json));
+                File.WriteAllText(output, JsonSerializer.Serialize(new { receiver.Accepted, receiver.Rejected, receiver.Gaps, full = got, shortFrame, onlyExpected = strict, sources = frames.Select(f => f.Source).Distinct(), evidence = "Independent network source; not a physical DMX-input test" }, DeviceTest.Json));
                 // The test passes only with a full frame, a 12-slot frame, no other frame shapes
                 // and at least two rejected packets.
-                if (!got || !short_ || !strict || receiver.Rejected < 2) throw new IOException("DMX RX-Test nicht vollständig bestanden.");
+                if (!got || !shortFrame || !strict || receiver.Rejected < 2) throw new IOException("DMX RX-Test nicht vollständig bestanden.");
             }
         }
         catch (Exception e) { failure = e; }

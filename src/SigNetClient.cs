@@ -240,8 +240,8 @@ public sealed class SigNetClient : IAsyncDisposable
                     var node = found.GetValueOrDefault(tuid) ?? new NodeInfo(tuid, r.Source.Address.ToString(), "Sig-Net Node", "", "");
                     // Skips the leading bytes and strips trailing NULs. A missing or too-short TLV
                     // keeps the previous value.
-                    string I(ushort tid, int skip, string previous) { var x = r.Packet.Tlvs.FirstOrDefault(t => t.Type == tid); return x is not null && x.Data.Length >= skip ? Encoding.UTF8.GetString(x.Data[skip..]).TrimEnd('\0') : previous; }
-                    found[tuid] = node with { Label = I(0x0605, 1, node.Label), Model = I(0x060B, 1, node.Model), Firmware = I(0x0604, 2, node.Firmware) };
+                    string InfoText(ushort tid, int skip, string previous) { var x = r.Packet.Tlvs.FirstOrDefault(t => t.Type == tid); return x is not null && x.Data.Length >= skip ? Encoding.UTF8.GetString(x.Data[skip..]).TrimEnd('\0') : previous; }
+                    found[tuid] = node with { Label = InfoText(0x0605, 1, node.Label), Model = InfoText(0x060B, 1, node.Model), Firmware = InfoText(0x0604, 2, node.Firmware) };
                 }
             }
             catch (OperationCanceledException) when (timeout.IsCancellationRequested) { }
@@ -366,8 +366,8 @@ public sealed class SigNetClient : IAsyncDisposable
         // is not an IOException and propagates.
         try { label = Encoding.ASCII.GetString(await QueryAsync(node, uid, 0x0080)).TrimEnd('\0'); }
         catch (IOException) { label = "RDM-Gerät"; }
-        var uni = Wire.U16(info.AsSpan(10));
-        return new(uid, label, uni, Wire.U16(addr), identify[0] == 1);
+        var footprint = Wire.U16(info.AsSpan(10));
+        return new(uid, label, footprint, Wire.U16(addr), identify[0] == 1);
     }
 
     public async Task SetAddressAsync(NodeInfo node, DeviceState state, int address)

@@ -119,7 +119,7 @@ public static class Wire
         return ms.ToArray();
     }
 
-    public static Packet Decode(byte[] p, byte[] citizen)
+    public static Packet Decode(byte[] p, byte[] key)
     {
         // Accepts only version 1, non-confirmable, code 0x02, a token of up to 8 bytes, and at
         // most 1472 bytes in total.
@@ -155,7 +155,7 @@ public static class Wire
         var authData = Join(Encoding.UTF8.GetBytes(uri),
             Join([.. new[] { 2076, 2108, 2140, 2172, 2204 }.Select(n => opts[n])]), payload);
         // The MAC is compared in constant time, and before any TLV is parsed.
-        if (!CryptographicOperations.FixedTimeEquals(opts[2236], HMACSHA256.HashData(citizen, authData)))
+        if (!CryptographicOperations.FixedTimeEquals(opts[2236], HMACSHA256.HashData(key, authData)))
             throw new CryptographicException("HMAC ungültig (K0/Scope prüfen).");
         var tlvs = new List<Tlv>();
         while (pos < p.Length)
