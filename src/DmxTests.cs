@@ -24,10 +24,10 @@ public static class DmxTests
         var key = new byte[32];
         var source = new byte[] { 2, 3, 4, 5, 6, 7 };
         var packet = Wire.Decode(Wire.Encode("/sig-net/v1/local/level/1", Wire.TlvBytes(new Tlv(258, new byte[] { 100 }), new Tlv(257, levels)), key, source, 10, 11, 1), key);
-        Check(packet.Endpoint == 1 && DmxCodec.Levels(packet, "local", 1).Item1.SequenceEqual(levels), "512-channel packet");
+        Check(packet.Endpoint == 1 && DmxCodec.Levels(packet, "local", 1).Full.SequenceEqual(levels), "512-channel packet");
         var shortPacket = packet with { Tlvs = new List<Tlv>(1) { new(257, new byte[] { 5, 7 }) } };
         var res = DmxCodec.Levels(shortPacket, "local", 1);
-        Check(res.Item2 == 2 && res.Item1[0] == 5 && res.Item1[1] == 7 && res.Item1.Skip(2).All(x => x == 0), "Short frame zero fill");
+        Check(res.ReceivedSlots == 2 && res.Full[0] == 5 && res.Full[1] == 7 && res.Full.Skip(2).All(x => x == 0), "Short frame zero fill");
         // Cases: endpoint 0, universe 110, a duplicate 257 page, and a 258 byte over 200.
         Packet[] bad = { packet with { Endpoint = 0 }, packet with { Uri = "/sig-net/v1/local/level/110" }, packet with { Tlvs = new List<Tlv>(2) { new(257, levels), new(257, levels) } }, packet with { Tlvs = new List<Tlv> { new(258, new byte[] { 201 }), new(257, levels) } } };
         foreach (var p in bad) { var rejected = false; try { DmxCodec.Levels(p, "local", 1); } catch (FormatException) { rejected = true; } Check(rejected, "Reject malformed/wrong universe DMX"); }
