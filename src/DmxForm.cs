@@ -82,8 +82,8 @@ public sealed class DmxForm : Form
             // Sending is refused here because the node's output would then show this window's own
             // levels.
             if (tx is not null) throw new InvalidOperationException("Vor dem Sichern Senden stoppen.");
-            int initial = await manager.ReadUniverseAsync(node!); savedUniverse = initial;
-            byte[] original = await manager.ReadOutputAsync(node!); savedOutput = original;
+            savedUniverse = await manager.ReadUniverseAsync(node!);
+            savedOutput = await manager.ReadOutputAsync(node!);
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalmeRen", $"dmx-output-{DateTime.UtcNow:yyyyMMdd-HHmmss}.json");
             File.WriteAllText(path, JsonSerializer.Serialize(new { node, universe = savedUniverse, channels = savedOutput }, DeviceTest.Json));
             restore.Enabled = true; actionMessage = "512 Ausgangswerte gesichert (U" + savedUniverse + ")."; status.Text = actionMessage + " " + path;
