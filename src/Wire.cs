@@ -7,7 +7,6 @@ namespace RalmeRen;
 /// <summary>CoAP-Sig-Net-Framing; RDM-Checksumme mit 16 Bit.</summary>
 public static class Wire
 {
-    // Zusätzlich robust: Malformed-Input wird nicht als Packet behandelt.
     public static bool HasUriPrefix(byte[] p, string prefix)
     {
         // Any malformed option list gives false instead of an exception. Only the Uri-Path options
